@@ -37,6 +37,8 @@ namespace AlertEmailService
             // AlertEmailService
             // 
             this.ServiceName = "AlertEmailService";
+            this.CanPauseAndContinue = true;
+            this.CanShutdown = true;
             ((System.ComponentModel.ISupportInitialize)(this.eventLogEmail)).EndInit();
 
         }
@@ -105,7 +107,7 @@ namespace AlertEmailService
             email.fromEmail = "noreply@mailer.example";
             email.fromName = "CAPSTONE PROJECT";
             email.subject = "Deadline to upload project";
-            email.smtpServer = "smtp.gmail.com";
+            email.smtpServer = ConfigurationManager.AppSettings["SmtpServer"];
             email.smtpCredentials = new System.Net.NetworkCredential(email.fromEmail, "SMTP_PASSWORD_PLACEHOLDER");
 
             foreach (DataRow dr in ds.Tables[0].Rows)

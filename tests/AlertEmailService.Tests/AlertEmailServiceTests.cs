@@ -1,0 +1,92 @@
+using System.Configuration;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using MySqlConnector;
+using Xunit;
+
+namespace AlertEmailService.Tests
+{
+    public class AlertEmailServiceTests
+    {
+        private class TestService : AlertEmailService
+        {
+            public void Start() { OnStart(null); }
+            public void Tick() { scheduleTimer_Elapsed(null, null); }
+        }
+
+        private static string[] Log()
+        {
+            return new EventLog("EmailLog").Entries.Cast<EventLogEntry>().Select(e => e.Message).ToArray();
+        }
+
+        // a milestone of project 1 ends within the next 24 hours, one of project 2 in three days
+        private static TestService Started(string students)
+        {
+            using (MySqlConnection connection = new MySqlConnection(
+                ConfigurationManager.ConnectionStrings["CustomerDBConnectionString"].ConnectionString))
+            {
+                connection.Open();
+                new MySqlCommand("DELETE FROM MILESTONES; DELETE FROM STUDENTS; DELETE FROM PROJECTS; " +
+                                 "INSERT INTO PROJECTS VALUES (1, 'Smart Campus'), (2, 'Library App'); " +
+                                 "INSERT INTO MILESTONES VALUES (1, 1, 'Design report', NOW() + INTERVAL 2 HOUR), " +
+                                 "(2, 2, 'Final demo', NOW() + INTERVAL 3 DAY); " +
+                                 "INSERT INTO STUDENTS (PROJECT_ID, FULL_NAME, EMAIL) VALUES " + students,
+                                 connection).ExecuteNonQuery();
+            }
+            TestService service = new TestService();
+            service.Start();
+            return service;
+        }
+
+        private static string[] Tick(TestService service)
+        {
+            int before = Log().Length;
+            service.Tick();
+            return Log().Skip(before).Where(m => m.StartsWith("Message Sent")).OrderBy(m => m).ToArray();
+        }
+
+        [Fact]
+        public void FirstTickMailsEachStudentOfAMilestoneDueWithinADayAndASecondTickThatDayNone()
+        {
+            TestService service = Started("(1, 'Ann Lee', 'ann@students.example'), " +
+                                          "(1, 'Bob Tran', 'bob@students.example'), " +
+                                          "(2, 'Cat Diaz', 'cat@students.example')");
+            Assert.Equal(new[] { "Message Sent SUCCESS to - ann@students.example - Ann Lee",
+                                 "Message Sent SUCCESS to - bob@students.example - Bob Tran" }, Tick(service));
+            Assert.Empty(Tick(service));
+        }
+
+        [Fact]
+        public void AnAddressThatIsNotAnAddressLogsFailed()
+        {
+            TestService service = Started("(1, 'Dan Roe', 'not an address')");
+            Assert.Equal(new[] { "Message Sent FAILED to - not an address - Dan Roe" }, Tick(service));
+        }
+
+        private static bool Logged(string message, int before)
+        {
+            for (int i = 0; i < 100 && !Log().Skip(before).Contains(message); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return Log().Skip(before).Contains(message);
+        }
+
+        [Fact]
+        public void PauseAndContinueReachTheServiceUnderMonoService()
+        {
+            int before = Log().Length;
+            string exe = typeof(AlertEmailService).Assembly.Location;
+            Process host = Process.Start("mono-service", "--no-daemon -l:" + exe + ".lock " + exe);
+            Assert.True(Logged("Started", before));
+            foreach (string[] step in new[] { new[] { "USR1", "Paused" }, new[] { "USR2", "Continuing" },
+                                              new[] { "TERM", "Stopped" } })
+            {
+                Process.Start("kill", "-" + step[0] + " " + host.Id).WaitForExit();
+                Assert.True(Logged(step[1], before));
+            }
+            host.WaitForExit();
+        }
+    }
+}

@@ -17,7 +17,7 @@ namespace AlertEmailService
 
         private Timer scheduleTimer = null;
         private DateTime lastRun;
-        private bool flag;
+        private bool firstRun;
 
         
         protected override void Dispose(bool disposing)
@@ -64,7 +64,7 @@ namespace AlertEmailService
 
         protected override void OnStart(string[] args)
         {
-            this.flag = true;
+            this.firstRun = true;
             this.lastRun = DateTime.Now;
             this.scheduleTimer.Start();
 
@@ -73,15 +73,15 @@ namespace AlertEmailService
 
         protected void scheduleTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (flag)
+            if (firstRun)
             {
                 ServiceEmailMethod();
                 lastRun = DateTime.Now;
-                flag = false;
+                firstRun = false;
             }
             else
             {
-                if (!flag)
+                if (!firstRun)
                 {
                     if (lastRun.Date < DateTime.Now.Date)
                     {

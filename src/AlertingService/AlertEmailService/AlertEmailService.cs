@@ -118,7 +118,7 @@ namespace AlertEmailService
                                     " for milestone " + dr["MILESTONE_DESCRIPTION"] +
                                     ". Therefore, you must submit new content in your project before " + 
                                     dr["MILESTONE_ENDTIME"].ToString() + "<br/><h4>Thank you!<br/> Best regards,</h4>";
-                var response = email.SendEmailAsync(dr["EMAIL"].ToString(), dr["FULL_NAME"].ToString());
+                var response = email.SendEmail(dr["EMAIL"].ToString(), dr["FULL_NAME"].ToString());
                 if (response)
                 {
                     eventLogEmail.WriteEntry("Message Sent SUCCESS to - " + dr["EMAIL"].ToString() + " - " +

@@ -13,7 +13,7 @@ namespace EmailComponent
         public string smtpServer;
         public NetworkCredential smtpCredentials;
 
-        public bool SendEmailAsync(string toEmail, string toName)
+        public bool SendEmail(string toEmail, string toName)
         {
             try
             {

@@ -66,11 +66,16 @@ namespace AlertEmailService.Tests
 
         private static bool Logged(string message, int before)
         {
-            for (int i = 0; i < 100 && !Log().Skip(before).Contains(message); i++)
+            for (int i = 0; i < 100; i++)
             {
+                try
+                {
+                    if (Log().Skip(before).Contains(message)) return true;
+                }
+                catch (System.SystemException) { } // an entry mono-service is still writing
                 Thread.Sleep(100);
             }
-            return Log().Skip(before).Contains(message);
+            return false;
         }
 
         [Fact]

@@ -70,7 +70,10 @@ namespace AlertEmailService.Tests
             {
                 try
                 {
-                    if (Log().Skip(before).Contains(message)) return true;
+                    if (Log().Skip(before).Contains(message))
+                    {
+                        return true;
+                    }
                 }
                 catch (System.SystemException) { } // an entry mono-service is still writing
                 Thread.Sleep(100);

@@ -20,7 +20,7 @@ namespace AlertEmailService.Tests
             return new EventLog("EmailLog").Entries.Cast<EventLogEntry>().Select(e => e.Message).ToArray();
         }
 
-        // a milestone of project 1 ends within the next 24 hours, one of project 2 in three days
+        // project 1 has a milestone due within a day, project 2 one in three days
         private static TestService Started(string students)
         {
             using (MySqlConnection connection = new MySqlConnection(
@@ -88,6 +88,12 @@ namespace AlertEmailService.Tests
             string exe = typeof(AlertEmailService).Assembly.Location;
             Process host = Process.Start("mono-service", "--no-daemon -l:" + exe + ".lock " + exe);
             Assert.True(Logged("Started", before));
+            // mono-service catches signals only after OnStart, USR2 (0x800) last
+            while (!System.IO.File.ReadLines("/proc/" + host.Id + "/status").Any(l => l.StartsWith("SigCgt") &&
+                   (System.Convert.ToInt64(l.Substring(8), 16) & 0x800) != 0))
+            {
+                Thread.Sleep(100);
+            }
             foreach (string[] step in new[] { new[] { "USR1", "Paused" }, new[] { "USR2", "Continuing" },
                                               new[] { "TERM", "Stopped" } })
             {
